@@ -24,11 +24,13 @@ namespace RenveNix.SmartClientAutoCopy
                 //如果update文件夹存在则开始移动文件
                 if (Directory.Exists(updatePath))
                 {
-                    // Close only releases this process's handles to the client processes; it does
-                    // not end them, so the files they hold may still be locked.
+                    // Each running client is ended first, so that it releases the files it holds;
+                    // Close then releases this process's handle to it.
                     Process[] aURLProcesses = Process.GetProcessesByName("RenveNix.SmartClient");
                     for (int p = 0; p < aURLProcesses.Length; p++)
                     {
+                        //结束客户端进程
+                        aURLProcesses[p].Kill();
                         //释放客户端进程的句柄
                         aURLProcesses[p].Close();
                     }

@@ -44,8 +44,13 @@ namespace RenveNix.SmartClientAutoCopy.Tests
             File.WriteAllText(Path.Combine(temp, "data.txt"), "new");
             File.WriteAllText(Path.Combine(temp, "locked.txt"), "read-only");
             new FileInfo(Path.Combine(temp, "locked.txt")).IsReadOnly = true;
+            // A running client instance: a copy of sleep under the client's process name.
+            File.Copy("/bin/sleep", Path.Combine(dir, "RenveNix.SmartClient"));
+            using Process client = Process.Start(Path.Combine(dir, "RenveNix.SmartClient"), "30");
 
             RunUpdater(dir);
+
+            Assert.True(client.WaitForExit(5000));
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "data.txt")));
             Assert.Equal("read-only", File.ReadAllText(Path.Combine(dir, "locked.txt")));
