@@ -26,13 +26,13 @@ namespace RenveNix.SmartClientAutoCopy
                 {
                     // Each running client is ended first, so that it releases the files it holds;
                     // Close then releases this process's handle to it.
-                    Process[] aURLProcesses = Process.GetProcessesByName("RenveNix.SmartClient");
-                    for (int p = 0; p < aURLProcesses.Length; p++)
+                    Process[] clientProcesses = Process.GetProcessesByName("RenveNix.SmartClient");
+                    for (int p = 0; p < clientProcesses.Length; p++)
                     {
                         //结束客户端进程
-                        aURLProcesses[p].Kill();
+                        clientProcesses[p].Kill();
                         //释放客户端进程的句柄
-                        aURLProcesses[p].Close();
+                        clientProcesses[p].Close();
                     }
                     // The fixed one-second pause is the only wait before moving; if the client is
                     // still running after it, Delete or MoveTo throws and the catch below logs the
@@ -75,12 +75,12 @@ namespace RenveNix.SmartClientAutoCopy
                 string appName = GetStartAPP();
                 if (!string.IsNullOrEmpty(appName))
                 {
-                    Process aURLProcess = new Process();
+                    Process clientProcess = new Process();
                     // The configuration is read a second time here, so the path may differ from
                     // the checked appName if the file changed in between.
-                    aURLProcess.StartInfo.FileName = appPath + "\\" + GetStartAPP();
-                    aURLProcess.StartInfo.Arguments = "0";
-                    aURLProcess.Start();
+                    clientProcess.StartInfo.FileName = appPath + "\\" + GetStartAPP();
+                    clientProcess.StartInfo.Arguments = "0";
+                    clientProcess.Start();
                 }
             }
             catch (Exception ex)
