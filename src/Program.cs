@@ -42,17 +42,17 @@ namespace RenveNix.SmartClientAutoCopy
                     DirectoryInfo updateDir = new DirectoryInfo(updatePath);
                     // Only top-level files are moved; files in subfolders of temp are removed
                     // unmoved by the recursive Delete.
-                    FileInfo[] updatefileInfo = updateDir.GetFiles();
-                    for (int i = 0; i < updatefileInfo.Length; i++)
+                    FileInfo[] updateFiles = updateDir.GetFiles();
+                    for (int i = 0; i < updateFiles.Length; i++)
                     {
                         // Cleared so the move and the later recursive delete are not refused on
                         // read-only files.
-                        updatefileInfo[i].IsReadOnly = false;
+                        updateFiles[i].IsReadOnly = false;
                         //将update文件夹中的文件直接覆盖至应用程序的目录中
-                        if (File.Exists(appPath + "\\" + updatefileInfo[i].Name)) File.Delete(appPath + "\\" + updatefileInfo[i].Name);
+                        if (File.Exists(appPath + "\\" + updateFiles[i].Name)) File.Delete(appPath + "\\" + updateFiles[i].Name);
                         // MoveTo does not overwrite on .NET Framework 4.0, hence the delete just
                         // above.
-                        updatefileInfo[i].MoveTo(appPath + "\\" + updatefileInfo[i].Name);
+                        updateFiles[i].MoveTo(appPath + "\\" + updateFiles[i].Name);
                     }
                     //文件移动完成后删除update文件夹
                     updateDir.Delete(true);
@@ -102,12 +102,12 @@ namespace RenveNix.SmartClientAutoCopy
             XmlDocument doc = new XmlDocument();
             string filePath = appPath + "\\RenveNix.SmartClient.exe.config";
             doc.Load(filePath);
-            XmlNode xn = doc.SelectSingleNode("//appSettings");
-            // The leading // searches the whole document, not only under appSettings, and xn being
-            // null throws.
-            XmlNode xn2 = xn.SelectSingleNode("//add[@key= 'StartAPP']");
-            if (xn2 != null && xn2.Attributes["value"] != null)
-                return xn2.Attributes["value"].Value;
+            XmlNode appSettingsNode = doc.SelectSingleNode("//appSettings");
+            // The leading // searches the whole document, not only under appSettings, and
+            // appSettingsNode being null throws.
+            XmlNode startAppNode = appSettingsNode.SelectSingleNode("//add[@key= 'StartAPP']");
+            if (startAppNode != null && startAppNode.Attributes["value"] != null)
+                return startAppNode.Attributes["value"].Value;
             return "";
         }
     }
